@@ -22,13 +22,15 @@ namespace RalreRia.Tests
         private static readonly string Vendor = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Zenvitor");
         private ToolWindow window;
 
-        public RootToolTests() { Directory.CreateDirectory(Vendor); Directory.Delete(Vendor, true); }
+        public RootToolTests() { RemoveVendor(); }
 
         public void Dispose()
         {
             if (window != null) { window.Close(); }
-            if (Directory.Exists(Vendor)) { Directory.Delete(Vendor, true); }
+            RemoveVendor();
         }
+
+        private static void RemoveVendor() { if (Directory.Exists(Vendor)) { Directory.Delete(Vendor, true); } }
 
         [DllImport("libc")] private static extern int symlink(string target, string linkPath);
 
